@@ -290,7 +290,7 @@ namespace BetterArmoryFix
             return type == null ? null : AccessTools.Method(type, "ItemActivate_Prefix");
         }
 
-        public static void Prefix(object __instance, bool buttonDown)
+        public static void Prefix(object __0, bool buttonDown)
         {
             // Only the button-down click is examined.
             if (!buttonDown) return;
@@ -309,7 +309,7 @@ namespace BetterArmoryFix
                         ?.MakeGenericMethod(AccessTools.TypeByName("Y4NGZUpgrades.Weapons.FlamethrowerStreamDriver"));
                     // Invoked through reflection, so an exception from GetComponent arrives
                     // wrapped, which is why the inner message is preferred below.
-                    driver = getComponentGeneric?.Invoke(__instance, null);
+                    driver = getComponentGeneric?.Invoke(__0, null);
                 }
                 catch (Exception caught)
                 {

@@ -134,6 +134,17 @@ public class PluginTests
     }
 
     [Fact]
+    public void ClickReportsWhetherTheShotgunCarriesTheDriver()
+    {
+        var flamethrower = Shotgun();
+        var plain = Shotgun("Shotgun", withDriver: false);
+
+        Assert.Contains("[DIAG2] Clic en ShotgunItem -> GetComponent<FlamethrowerStreamDriver>() encontrado (OK)",
+            Log(() => FlamethrowerPatches.ItemActivate_Prefix(flamethrower, true)));
+        Assert.Contains("devolvió NULL", Log(() => FlamethrowerPatches.ItemActivate_Prefix(plain, true)));
+    }
+
+    [Fact]
     public void SendLogsTheCurrentMessagingManager()
     {
         var log = Log(() => Shotgun().GetComponent<FlamethrowerStreamDriver>().SendUse(true));
