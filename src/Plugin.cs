@@ -85,11 +85,13 @@ namespace BetterArmoryFix
         private static FieldInfo _registeredManagerField;
         private static bool _resolvedOnce;
 
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("Y4NGZUpgrades.Weapons.FlamethrowerStreamDriver");
-            // Returning null for a missing type or method lets Harmony skip this patch instead of
-            // failing, so the plugin still loads without that mod.
+            // Returning null for a missing type or method makes Prepare return false, so Harmony
+            // skips this patch instead of failing and the plugin still loads without that mod.
             return type == null ? null : AccessTools.Method(type, "RegisterNetworkHandlers");
         }
 
@@ -152,6 +154,8 @@ namespace BetterArmoryFix
     {
         private static bool _loggedOnce;
 
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("Y4NGZUpgrades.Weapons.Y4NGZWeaponItem");
@@ -189,6 +193,8 @@ namespace BetterArmoryFix
     [HarmonyPatch]
     public static class SetLocalUseDiagnosticPatch
     {
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("Y4NGZUpgrades.Weapons.FlamethrowerStreamDriver");
@@ -284,6 +290,8 @@ namespace BetterArmoryFix
     [HarmonyPatch]
     public static class ItemActivateDiagnosticPatch
     {
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("Y4NGZUpgrades.Weapons.Patches.FlamethrowerPatches");
@@ -339,6 +347,8 @@ namespace BetterArmoryFix
     [HarmonyPatch]
     public static class SendUseDiagnosticPatch
     {
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("Y4NGZUpgrades.Weapons.FlamethrowerStreamDriver");
@@ -372,6 +382,8 @@ namespace BetterArmoryFix
     [HarmonyPatch]
     public static class ServerSetUseDiagnosticPatch
     {
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("Y4NGZUpgrades.Weapons.FlamethrowerStreamDriver");
@@ -456,6 +468,8 @@ namespace BetterArmoryFix
         private static FieldInfo _playerIdField;
         private static ulong _originalPlayerId;
         private static bool _didSwap;
+
+        public static bool Prepare() => TargetMethod() != null;
 
         public static MethodBase TargetMethod()
         {
@@ -630,6 +644,8 @@ namespace BetterArmoryFix
     [HarmonyPatch]
     public static class GrabbableObjectVisibilityDiagnosticPatch
     {
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var type = AccessTools.TypeByName("GrabbableObject");
@@ -689,6 +705,8 @@ namespace BetterArmoryFix
     [HarmonyPatch]
     public static class Y4NGZOwnershipFixupPatch
     {
+        public static bool Prepare() => TargetMethod() != null;
+
         public static MethodBase TargetMethod()
         {
             var pctType = AccessTools.TypeByName("GameNetcodeStuff.PlayerControllerB");
