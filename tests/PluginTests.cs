@@ -97,7 +97,7 @@ public class PluginTests
     public void StaleShotgunGetterReturnsNullWithOneNotice()
     {
         var item = new GameObject("Y4NGZ_OldWeapon");
-        var network = item.AddComponent<NetworkObject>();
+        item.AddComponent<NetworkObject>();
         item.AddComponent<ShotgunItem>();
         var weapon = item.AddComponent<Y4NGZWeaponItem>();
 
