@@ -399,10 +399,10 @@ namespace BetterArmoryFix
             {
                 var type = __instance.GetType();
 
-                var sndOwnsMethod = AccessTools.Method(type, "SenderOwnsHeldWeapon");
+                var senderOwnsMethod = AccessTools.Method(type, "SenderOwnsHeldWeapon");
                 // Invokes the mod's own checks on the host, so any side effects they have also
                 // happen here, before the real ServerSetUse runs.
-                var ownsResult = sndOwnsMethod?.Invoke(__instance, new object[] { senderClientId });
+                var ownsResult = senderOwnsMethod?.Invoke(__instance, new object[] { senderClientId });
                 var holderValidMethod = AccessTools.Method(type, "ServerHolderValid");
                 var holderValidResult = holderValidMethod?.Invoke(__instance, null);
 
@@ -709,13 +709,13 @@ namespace BetterArmoryFix
 
         public static MethodBase TargetMethod()
         {
-            var pctType = AccessTools.TypeByName("GameNetcodeStuff.PlayerControllerB");
+            var playerControllerType = AccessTools.TypeByName("GameNetcodeStuff.PlayerControllerB");
             var grabbableType = AccessTools.TypeByName("GrabbableObject");
-            if (pctType == null || grabbableType == null) return null;
+            if (playerControllerType == null || grabbableType == null) return null;
 
             // The parameter list selects the (int, GrabbableObject) overload; if it is not present
             // the patch gets no target.
-            return AccessTools.Method(pctType, "SwitchToItemSlot", new Type[]
+            return AccessTools.Method(playerControllerType, "SwitchToItemSlot", new Type[]
             {
                 typeof(int),
                 grabbableType
@@ -741,8 +741,8 @@ namespace BetterArmoryFix
                 // copies leave both fields alone.
                 if (item == null || !item.IsServer) return; // solo en la autoridad (host/server)
 
-                var pct = __instance as NetworkBehaviour;
-                if (pct == null) return;
+                var playerController = __instance as NetworkBehaviour;
+                if (playerController == null) return;
 
                 var itemType = fillSlotWithItem.GetType();
                 var heldByField = AccessTools.Field(itemType, "playerHeldBy");
@@ -754,12 +754,12 @@ namespace BetterArmoryFix
                 var mismatchHolder = !ReferenceEquals(recorded, __instance);
 
                 var netObj = item.NetworkObject;
-                var pctType = __instance.GetType();
-                var clientIdField = AccessTools.Field(pctType, "playerClientId");
+                var playerControllerType = __instance.GetType();
+                var clientIdField = AccessTools.Field(playerControllerType, "playerClientId");
                 // playerClientId is preferred over the controller's own network owner; the
                 // fallback is used only when that field does not exist, and the cast throws if the
                 // field is not a ulong.
-                var actualClientId = clientIdField != null ? (ulong)clientIdField.GetValue(__instance) : pct.OwnerClientId;
+                var actualClientId = clientIdField != null ? (ulong)clientIdField.GetValue(__instance) : playerController.OwnerClientId;
 
                 // A missing NetworkObject counts as no owner mismatch, which keeps the null netObj
                 // away from ChangeOwnership below.
